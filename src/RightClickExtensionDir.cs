@@ -440,7 +440,7 @@ namespace CloudSyncExtension
                 {
                     SyncAppServer server = new SyncAppServer();
                     server.lockUnlockFile(TargetFiles[0], false);
-                    SimpleLogger.LogDebug("Lock file: " + TargetFiles[0]);
+                    SimpleLogger.LogDebug("UnLock file: " + TargetFiles[0]);
                     return true;
                 }
                 catch (Exception x)

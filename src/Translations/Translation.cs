@@ -181,7 +181,7 @@ namespace CloudSyncExtension.Translations {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Sblocca File.
+        ///   Looks up a localized string similar to Blocca File.
         /// </summary>
         internal static string lockfileit {
             get {
@@ -546,7 +546,7 @@ namespace CloudSyncExtension.Translations {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Blocca File.
+        ///   Looks up a localized string similar to Sblocca File.
         /// </summary>
         internal static string unlockfileit {
             get {
@@ -618,7 +618,7 @@ namespace CloudSyncExtension.Translations {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Blocca cartella.
+        ///   Looks up a localized string similar to Sblocca cartella.
         /// </summary>
         internal static string unlockfolderit {
             get {
