@@ -168,11 +168,11 @@ namespace CloudSyncExtension.Tests
         public void LogRollsOverPastOneMegabyte()
         {
             string log = Path.Combine(Path.GetTempPath(), "fcext.log");
-            File.WriteAllText(log, new string('x', 1100000));
+            File.Delete(log + ".0");
+            File.WriteAllText(log, new string('x', 1100000) + Environment.NewLine);
             SimpleLogger.LogDebug("after the roll-over");
-            Assert.Equal(1100000, new FileInfo(log + ".0").Length);
-            Assert.EndsWith("DEBUG --> after the roll-over" + Environment.NewLine, File.ReadAllText(log));
-            Assert.Single(File.ReadAllLines(log));
+            Assert.Equal(1100000 + Environment.NewLine.Length, new FileInfo(log + ".0").Length);
+            Assert.EndsWith("DEBUG --> after the roll-over", File.ReadAllLines(log).Single());
         }
 
         [Fact]
