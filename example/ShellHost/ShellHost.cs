@@ -117,8 +117,7 @@ namespace ShellHost
         /// </summary>
         public static List<ContextMenuExtension> LoadMenuHandlers(string path)
         {
-            string target = Directory.Exists(path) ? "Folder" : "*";
-            return LoadHandlers<ContextMenuExtension>(ShellExtension.ClassesKey + "\\" + target + "\\" + ShellExtension.ContextMenuHandlersKey);
+            return LoadHandlers<ContextMenuExtension>(ContextMenuExtension.HandlersKey(Directory.Exists(path) ? "Folder" : "*"));
         }
 
         /// <summary>

@@ -47,8 +47,8 @@ namespace LogicNP.EZShellExtensions
     /// </summary>
     public abstract class ShellExtension
     {
-        public const string ClassesKey = @"Software\Classes";
-        public const string ContextMenuHandlersKey = @"shellex\ContextMenuHandlers";
+        protected const string ClassesKey = @"Software\Classes";
+        protected const string ContextMenuHandlersKey = @"shellex\ContextMenuHandlers";
         public const string OverlayIdentifiersKey = ClassesKey + @"\ShellIconOverlayIdentifiers";
 
         /// <summary>
@@ -206,13 +206,21 @@ namespace LogicNP.EZShellExtensions
         }
 
         /// <summary>
+        /// The key that holds the context menu handlers of a target, such as "*" or "Folder".
+        /// </summary>
+        public static string HandlersKey(string target)
+        {
+            return ClassesKey + "\\" + target + "\\" + ContextMenuHandlersKey;
+        }
+
+        /// <summary>
         /// One key under each target of the class's TargetExtension attributes.
         /// </summary>
         static IEnumerable<string> HandlerKeys(Type t)
         {
             foreach (TargetExtensionAttribute target in Attribute.GetCustomAttributes(t, typeof(TargetExtensionAttribute)))
             {
-                yield return ClassesKey + "\\" + target.Extension + "\\" + ContextMenuHandlersKey + "\\" + KeyName(t);
+                yield return HandlersKey(target.Extension) + "\\" + KeyName(t);
             }
         }
 

@@ -74,14 +74,15 @@ namespace SyncApp
             string answer = null;
             try
             {
+                path = path == null ? null : Path.GetFullPath(path);
                 if (endpoint == "/status")
                 {
                     column = "syncfolder";
                     answer = m_syncFolder;
                 }
-                else if (path != null && IsInSyncFolder(Path.GetFullPath(path)))
+                else if (path != null && IsInSyncFolder(path))
                 {
-                    answer = Answer(endpoint, Path.GetFullPath(path), ref column);
+                    answer = Answer(endpoint, path, ref column);
                 }
             }
             catch (Exception ex)
@@ -130,8 +131,9 @@ namespace SyncApp
                     return m_shares.Contains(path) ? Link("share", path) : null;
 
                 case "/viewwebfile":
-                    Console.WriteLine("Opening " + Link("web", path));
-                    return Link("web", path);
+                    string address = Link("web", path);
+                    Console.WriteLine("Opening " + address);
+                    return address;
 
                 case "/properties":
                     long size = File.Exists(path) ? new FileInfo(path).Length : Directory.GetFiles(path, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
