@@ -121,11 +121,12 @@ namespace CloudSyncExtension
                     language = o as String;
                     SimpleLogger.LogDebug("Language: " + language);
                 }                
+                key.Close();
             }
 
-            // A case-insensitive substring test, so any path that contains the sync folder path
-            // anywhere counts as synced.
-            if (TargetFiles[0].ToLower().Contains(m_syncFolder.ToLower()))
+            // A case-insensitive prefix test on whole folder names, so only the sync folder and
+            // the items under it count as synced.
+            if ((TargetFiles[0] + Path.DirectorySeparatorChar).StartsWith(m_syncFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 // An item with empty text marked as a separator divides these entries from the
                 // rest of the shell menu.

@@ -94,11 +94,12 @@ namespace CloudSyncExtension
                     language = keyValue as string;
                     SimpleLogger.LogDebug("Language: " + language);
                 }
+                regkey.Close();
             }
 
-            // This is a case-insensitive substring test, not a prefix test, so a path containing
-            // the sync folder anywhere counts as inside it.
-            if (TargetFiles[0].ToLower().Contains(m_syncFolder.ToLower()))   //On FileCloud Sync Folder
+            // A case-insensitive prefix test on whole folder names, so only the sync folder and
+            // the folders under it count as inside it.
+            if ((TargetFiles[0] + Path.DirectorySeparatorChar).StartsWith(m_syncFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))   //On FileCloud Sync Folder
             { 
                 e.Menu.AddItem("").Separator = true;
                 // All sync actions live in one submenu under this item.
@@ -357,6 +358,11 @@ namespace CloudSyncExtension
                     // Example: target C:\Work\Docs with sync folder D:\Sync becomes D:\Sync\My
                     // Files\Docs.
                     string destinationFile = m_syncFolder + Path.DirectorySeparatorChar + "My Files" + Path.DirectorySeparatorChar + Path.GetFileName(TargetFiles[0]);
+                    // A folder that holds the sync folder would be copied into itself without end.
+                    if (destinationFile.StartsWith(sourceFile.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new IOException("Cannot move a folder into itself: " + sourceFile);
+                    }
                     // Copy first, delete only after the whole copy succeeds, so a failed copy
                     // leaves the source in place.
                     DirectoryCopy(sourceFile, destinationFile, true);

@@ -59,7 +59,14 @@ namespace CloudSyncExtension
             }
             catch(Exception ex)
             {
-                SimpleLogger.LogError(String.Format("Exception: SecureIpcPost call to url {0} failed with message {1}", url, ex.Message));
+                try
+                {
+                    SimpleLogger.LogError(String.Format("Exception: SecureIpcPost call to url {0} failed with message {1}", url, ex.Message));
+                }
+                catch (Exception)
+                {
+                    // A log that cannot be written still leaves the call failed, not thrown.
+                }
                 result = String.Empty;
                 return false;
             }

@@ -74,7 +74,8 @@ namespace CloudSyncExtension
                 // 20000 ms bounds the wait for GetResponse. This method runs per item, so a
                 // stalled service can hold each call for up to 20 s.
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -92,6 +93,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else

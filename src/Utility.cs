@@ -39,7 +39,7 @@ namespace CloudSyncExtension
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync");
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
                     Object idle = rk.GetValue("syncfolder");
@@ -142,7 +142,7 @@ namespace CloudSyncExtension
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync");
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
                     Object idle = rk.GetValue("uimode");
@@ -179,7 +179,7 @@ namespace CloudSyncExtension
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync");
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
                     Object idle = rk.GetValue("uimode");
@@ -201,7 +201,7 @@ namespace CloudSyncExtension
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync");
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
                     Object idle = rk.GetValue("ipcport");
@@ -230,7 +230,7 @@ namespace CloudSyncExtension
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync");
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
                     Object idle = rk.GetValue("myfilesdisabled");

@@ -105,7 +105,7 @@ namespace CloudSyncExtension.Tests
         }
 
         [Fact]
-        public void MoveAFolderIntoTheSyncFolder()
+        public async Task MoveAFolderIntoTheSyncFolder()
         {
             string folder = Path.Combine(m_app.Outside, "tree");
             SyncAppFixture.MakeFile(Path.Combine(folder, "sub", "leaf.txt"), "leaf");
@@ -113,6 +113,12 @@ namespace CloudSyncExtension.Tests
             Assert.True(SyncAppFixture.Invoke("movedirtofc", folder));
             Assert.False(Directory.Exists(folder));
             Assert.Equal("leaf", File.ReadAllText(Path.Combine(m_app.SyncFolder, "My Files", "tree", "sub", "leaf.txt")));
+
+            // A folder that holds the sync folder fails to move and is not copied into itself.
+            Task<bool> intoItself = Task.Run(() => SyncAppFixture.Invoke("movedirtofc", m_app.Root));
+            SyncAppFixture.CloseMessageBox();
+            Assert.False(await intoItself);
+            Assert.False(Directory.Exists(Path.Combine(m_app.SyncFolder, "My Files", Path.GetFileName(m_app.Root))));
         }
 
         [Fact]

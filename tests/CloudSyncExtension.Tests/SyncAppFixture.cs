@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using LogicNP.EZShellExtensions;
 using Microsoft.Win32;
 using Xunit;
@@ -54,6 +55,7 @@ namespace CloudSyncExtension.Tests
             ComReg.Register(null);
         }
 
+        public string Root { get { return m_root; } }
         public string SyncFolder { get; private set; }
         public string Outside { get; private set; }
         public string Synced { get; private set; }
@@ -166,6 +168,24 @@ namespace CloudSyncExtension.Tests
             Assert.True(handler.Initialize(new string[] { path }));
             Assert.NotNull(handler.QueryContextMenu().FindItem(verb));
             return handler.InvokeCommand(verb);
+        }
+
+        /// <summary>
+        /// Waits for the message box that a failing verb shows, and closes it.
+        /// </summary>
+        public static void CloseMessageBox()
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault();
+                if (box != null)
+                {
+                    box.Invoke(new Action(box.Close));
+                    return;
+                }
+                Thread.Sleep(100);
+            }
+            Assert.Fail("No message box was shown");
         }
 
         public static string Log()
