@@ -42,11 +42,11 @@ namespace CloudSyncExtension
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
-                    Object idle = rk.GetValue("syncfolder");
+                    Object value = rk.GetValue("syncfolder");
 
-                    if (idle != null)
+                    if (value != null)
                     {
-                        return idle as string;
+                        return value as string;
                     }
                 }
             }
@@ -67,24 +67,24 @@ namespace CloudSyncExtension
             if (System.IO.File.Exists(path))
             {
                 System.IO.StreamReader fileReader = new System.IO.StreamReader(new System.IO.FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read));
-                XmlDocument oD = new XmlDocument();
+                XmlDocument xmlDoc = new XmlDocument();
                 // A null resolver stops the document from fetching external DTDs or entities while
                 // loading.
-                oD.XmlResolver = null;
+                xmlDoc.XmlResolver = null;
                 String content = fileReader.ReadToEnd();
                 // The file is closed before parsing, so the read handle is released even if
                 // LoadXml throws.
                 fileReader.Close();
-                oD.LoadXml(content);
-                foreach (XmlNode obN in oD.ChildNodes)
+                xmlDoc.LoadXml(content);
+                foreach (XmlNode node in xmlDoc.ChildNodes)
                 {
-                    if (obN.Name.Equals("Settings"))
+                    if (node.Name.Equals("Settings"))
                     {
-                        foreach (XmlNode obN2 in obN.ChildNodes)
+                        foreach (XmlNode childNode in node.ChildNodes)
                         {
-                            if (obN2.Name.Equals("add"))
+                            if (childNode.Name.Equals("add"))
                             {
-                                hashSettings.Add(obN2.Attributes["key"].Value, obN2.Attributes["value"].Value);
+                                hashSettings.Add(childNode.Attributes["key"].Value, childNode.Attributes["value"].Value);
                             }
                         }
                     }
@@ -145,18 +145,18 @@ namespace CloudSyncExtension
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
-                    Object idle = rk.GetValue("uimode");
-                    if ((idle != null) && (idle as string== "el"))
+                    Object value = rk.GetValue("uimode");
+                    if ((value != null) && (value as string== "el"))
                     {
-                        idle = rk.GetValue("uiipcport");
-                        return idle as string;
+                        value = rk.GetValue("uiipcport");
+                        return value as string;
                     }
                     else
                     {
-                        idle = rk.GetValue("ipcport");
-                        if (idle != null)
+                        value = rk.GetValue("ipcport");
+                        if (value != null)
                         {
-                            string retval = idle as string;
+                            string retval = value as string;
                             SimpleLogger.LogError("UI port: " + retval);
                             return retval;
                         }
@@ -182,10 +182,10 @@ namespace CloudSyncExtension
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
-                    Object idle = rk.GetValue("uimode");
-                    if (idle != null)
+                    Object value = rk.GetValue("uimode");
+                    if (value != null)
                     {
-                        return idle as string;
+                        return value as string;
                     }
                 }
             }
@@ -204,11 +204,11 @@ namespace CloudSyncExtension
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
-                    Object idle = rk.GetValue("ipcport");
+                    Object value = rk.GetValue("ipcport");
 
-                    if (idle != null)
+                    if (value != null)
                     {
-                        return idle as string;
+                        return value as string;
                     }
                 }
             }
@@ -233,11 +233,11 @@ namespace CloudSyncExtension
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\LordaNix\\FileCloudSync"))
                 if (rk != null)
                 {
-                    Object idle = rk.GetValue("myfilesdisabled");
+                    Object value = rk.GetValue("myfilesdisabled");
 
-                    if (idle != null)
+                    if (value != null)
                     {
-                        if ((idle as string == "1"))
+                        if ((value as string == "1"))
                             return true;
                         else
                             return false;
