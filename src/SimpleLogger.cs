@@ -25,11 +25,11 @@ namespace CloudSyncExtension
         private static void Log(string type, string logMessage) 
         {
             string tempLogPath = Path.GetTempPath();
-            string caaLogFile = tempLogPath + "\\fcext.log";
+            string logFile = tempLogPath + "\\fcext.log";
 
             // The path holds no format placeholders, so the timestamp argument leaves it
             // unchanged.
-            String logFilePath = String.Format(caaLogFile, DateTime.Now);
+            String logFilePath = String.Format(logFile, DateTime.Now);
             bool bFileExist = false;                
             if(File.Exists(logFilePath))
             {
