@@ -80,17 +80,17 @@ namespace CloudSyncExtension
         /// </summary>
         private string getSyncFolder()
         {
-            SyncAppServer testObj = new SyncAppServer();
-            DataSet testDs = new DataSet();
-            bool bRetVal = testObj.getServerStatus(testDs);
+            SyncAppServer syncAppServer = new SyncAppServer();
+            DataSet statusDs = new DataSet();
+            bool bRetVal = syncAppServer.getServerStatus(statusDs);
             if (bRetVal == true)
             {
                 // Both checks are needed; without them an empty DataSet would throw on Tables[0]
                 // or Rows[0].
-                if( (testDs.Tables.Count > 0 ) && ( testDs.Tables[0].Rows.Count > 0 )  )
+                if( (statusDs.Tables.Count > 0 ) && ( statusDs.Tables[0].Rows.Count > 0 )  )
                 {
 
-                    return testDs.Tables[0].Rows[0]["syncfolder"].ToString();
+                    return statusDs.Tables[0].Rows[0]["syncfolder"].ToString();
                 }
             }
 
@@ -241,32 +241,32 @@ namespace CloudSyncExtension
                 // OnExecuteMenuItem.
                 if (EnableShare)
                 {
-                    ShellMenuItem smi_sharefc = smifc.SubMenu.AddItem(shareLabel, "sharefc", "Get a link to the current file in " + PRODUCTNAME);
+                    smifc.SubMenu.AddItem(shareLabel, "sharefc", "Get a link to the current file in " + PRODUCTNAME);
                 }
 
                 // The direct-link entry is hidden for any path containing "My Files", which is the
                 // folder the move action copies into.
                 if ( (EnableDirectLink) && (!TargetFiles[0].Contains("My Files")))
                 {
-                    ShellMenuItem smi_directlinkfc = smifc.SubMenu.AddItem(directLinkLabel, "directlinkfc", "Get a direct link to existing shared file in " + PRODUCTNAME);
+                    smifc.SubMenu.AddItem(directLinkLabel, "directlinkfc", "Get a direct link to existing shared file in " + PRODUCTNAME);
                 }
 
                 if (EnableDisplayProperties)
                 {
-                    ShellMenuItem smi_propertiesfc = smifc.SubMenu.AddItem(viewPropertiesLabel, "propertiesfc", "Display " + PRODUCTNAME + "Properties");
+                    smifc.SubMenu.AddItem(viewPropertiesLabel, "propertiesfc", "Display " + PRODUCTNAME + "Properties");
                 }
 
                 if (EnableView)
                 {
-                    ShellMenuItem smi_viewfc = smifc.SubMenu.AddItem(viewInSiteLabel, "viewfc", "Get a link to the current file in " + PRODUCTNAME);
+                    smifc.SubMenu.AddItem(viewInSiteLabel, "viewfc", "Get a link to the current file in " + PRODUCTNAME);
                 }
 
                 // Lock and unlock are always added as a pair; the menu does not check the file's
                 // current lock state.
                 if (EnableLock)
                 {
-                    ShellMenuItem smi_lockfc = smifc.SubMenu.AddItem(lockLabel, "lockfc", "Lock selected file");
-                    ShellMenuItem smi_unlockfc = smifc.SubMenu.AddItem(unlockLabel, "unlockfc", "Unlock selected file");
+                    smifc.SubMenu.AddItem(lockLabel, "lockfc", "Lock selected file");
+                    smifc.SubMenu.AddItem(unlockLabel, "unlockfc", "Unlock selected file");
                 }
                 
                 // Shows the resolve entry only when the file is a conflict copy or has one beside
@@ -307,7 +307,7 @@ namespace CloudSyncExtension
 
                     if (bFileIsConflict)
                     {
-                        ShellMenuItem smi_resolvefc = smifc.SubMenu.AddItem(resolveConflictLabel, "resolvefc", "Resolve file conflict in " + PRODUCTNAME);
+                        smifc.SubMenu.AddItem(resolveConflictLabel, "resolvefc", "Resolve file conflict in " + PRODUCTNAME);
                     }
                 }
             }
@@ -363,7 +363,7 @@ namespace CloudSyncExtension
                     }
 
                     // The verb "movetofc" must match the first branch in OnExecuteMenuItem.
-                    ShellMenuItem smi = e.Menu.AddItem(moveLabel, "movetofc", "Moves the file or folder to the " + PRODUCTNAME + " Folder");
+                    e.Menu.AddItem(moveLabel, "movetofc", "Moves the file or folder to the " + PRODUCTNAME + " Folder");
                 }
             }
         }
@@ -478,10 +478,10 @@ namespace CloudSyncExtension
             {
                 try
                 {
-                    SyncAppServer testObj = new SyncAppServer();
+                    SyncAppServer syncAppServer = new SyncAppServer();
                     // The returned link is only logged; any delivery of the link to the user is up
                     // to the sync app.
-                    string shareurl = testObj.getShareLink(TargetFiles[0]);
+                    string shareurl = syncAppServer.getShareLink(TargetFiles[0]);
                     SimpleLogger.LogDebug("Shared file url " + shareurl);
 
                     return true;
@@ -496,9 +496,9 @@ namespace CloudSyncExtension
             {
                 try
                 {
-                    SyncAppServer testObj = new SyncAppServer();
-                    string shareurl = testObj.getDirectLink(TargetFiles[0]);
-                    SimpleLogger.LogDebug("Direct Link file url " + shareurl);
+                    SyncAppServer syncAppServer = new SyncAppServer();
+                    string directLinkUrl = syncAppServer.getDirectLink(TargetFiles[0]);
+                    SimpleLogger.LogDebug("Direct Link file url " + directLinkUrl);
 
                     return true;
                 }
@@ -512,8 +512,8 @@ namespace CloudSyncExtension
             {
                 try
                 {
-                    SyncAppServer testObj = new SyncAppServer();
-                    testObj.viewFileInWeb(TargetFiles[0]);
+                    SyncAppServer syncAppServer = new SyncAppServer();
+                    syncAppServer.viewFileInWeb(TargetFiles[0]);
                     SimpleLogger.LogDebug("Viewed file: " + TargetFiles[0]);
                     return true;
                 }
