@@ -190,11 +190,11 @@ namespace CloudSyncExtension
         public string getShareLink(string path)
         {
             string result = "";
-            string resolveconflicturl = "http://" + m_host + ":" + m_ui_port + "/getsharelink?path=" + Uri.EscapeDataString(path);
+            string requestUrl = "http://" + m_host + ":" + m_ui_port + "/getsharelink?path=" + Uri.EscapeDataString(path);
             string serverResponse = null;
             try
             {
-                var request = WebRequest.Create(resolveconflicturl);
+                var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
                 serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
             }
@@ -246,11 +246,11 @@ namespace CloudSyncExtension
         public string getDirectLink(string path)
         {
             string result = "";
-            string shareurl = "http://" + m_host + ":" + m_ui_port + "/getsharedlink?path=" + Uri.EscapeDataString(path);
+            string requestUrl = "http://" + m_host + ":" + m_ui_port + "/getsharedlink?path=" + Uri.EscapeDataString(path);
             string serverResponse = null;
             try
             {
-                var request = WebRequest.Create(shareurl);
+                var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
                 serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
             }
