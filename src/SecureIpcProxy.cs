@@ -39,7 +39,6 @@ namespace CloudSyncExtension
                 String encoded = System.Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(username + ":" + password));
                 request.Headers["Authorization"] = "Basic " + encoded;
 
-                string httpResult = "";
                 // Disposing response, stream and reader in turn releases the connection even when
                 // reading throws.
                 using (var response = (HttpWebResponse)request.GetResponse())
@@ -48,13 +47,12 @@ namespace CloudSyncExtension
                     {
                         using (var reader = new StreamReader(stream))
                         {
-                            httpResult = reader.ReadToEnd();
+                            result = reader.ReadToEnd();
                         }
 
                     }
                 }
 
-                result = httpResult;
                 return true;
             }
             catch(Exception ex)
