@@ -139,7 +139,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(resolveconflicturl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -155,6 +156,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -196,7 +198,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -212,6 +215,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -252,7 +256,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -268,6 +273,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -309,7 +315,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -325,6 +332,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -369,7 +377,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -385,6 +394,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -426,7 +436,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(url);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -442,6 +453,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unknown Status for GetServerStatus with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
@@ -475,7 +487,8 @@ namespace CloudSyncExtension
             {
                 var request = WebRequest.Create(requestUrl);
                 request.Timeout = 20000;
-                serverResponse = new System.IO.StreamReader(request.GetResponse().GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                serverResponse = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -491,6 +504,7 @@ namespace CloudSyncExtension
                         {
                             SimpleLogger.LogError("Request Response: Unexpected HTTP Status Code for " + path + " with Exception " + ex.Message);
                         }
+                        ex.Response.Close();
 
                     }
                     else
